@@ -829,6 +829,11 @@ namespace TorsaNia
             }
         }
 
+        // Nur innerhalb der Engine geworfen und gefangen: Lauf beenden, Lesefehler an der Quelle, Schreibfehler im Ziel.
+        private sealed class StopEx : Exception { public StopEx(string message) : base(message) { } }
+        private sealed class SrcEx : Exception { public SrcEx(Exception inner) : base(inner.Message, inner) { } }
+        private sealed class DstEx : Exception { public DstEx(Exception inner) : base(inner.Message, inner) { } }
+
         private sealed class SrcFile { public string Label; public string Rel, Full; public long Size; public DateTime MtimeUtc; public FileAttributes Attr; }
         private sealed class LabelPlan
         {

@@ -155,7 +155,7 @@ namespace TorsaNia
             Setup(btnTask, "Tägliche Erinnerung einrichten …", (s, e) => ToggleTask());
             Setup(btnOpenTarget, "Ziel öffnen", (s, e) => OpenFolder(txtTarget.Text));
             Setup(btnOpenLogs, "Protokolle öffnen", (s, e) => OpenLogs());
-            Setup(btnHelp, "Hilfe", (s, e) => ShowText("Hilfe - DW BackupWächter", HelpText));
+            Setup(btnHelp, "Hilfe", (s, e) => ShowText("Hilfe - DW BackupWächter", Texts.Usage));
             acts2.Controls.AddRange(new Control[] { btnTask, btnOpenTarget, btnOpenLogs, btnHelp });
             var actsStack = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
             actsStack.Controls.Add(acts);

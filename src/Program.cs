@@ -40,8 +40,9 @@ namespace TorsaNia
                 return 0;
             }
             // -1 means the parent process's console, so text printed by the commands appears in
-            // the command window that started the program.
-            AttachConsole(-1);
+            // the command window that started the program. Without kernel32 (Mono on Linux) the
+            // call throws; the console is already attached there.
+            try { AttachConsole(-1); } catch (EntryPointNotFoundException) { } catch (DllNotFoundException) { }
             try
             {
                 return Cli.Run(args);
@@ -160,7 +161,7 @@ namespace TorsaNia
             // Help and version are only seen when no known command is present, because otherwise
             // cmd is that command.
             if (cmd == "--help" || cmd == "-h" || cmd == "-?" || cmd == "/?") { Out(Texts.CliHelp); return 0; }
-            if (cmd == "--version") { Out("DW BackupWächter " + Info.Version); return 0; }
+            if (cmd == "--version") { Out("DW BackupWächter " + AppInfo.Version); return 0; }
 
             string error;
             Options o = Parse(args, ci, out error);
@@ -531,7 +532,7 @@ Kontakt: https://tools.example/";
         /// inserted when the class is initialised.
         /// </summary>
         public static readonly string CliHelp =
-@"DW BackupWächter " + Info.Version + @" - einfache Sicherung mit Prüfliste, Wiederherstellungstest und Erinnerung
+@"DW BackupWächter " + AppInfo.Version + @" - einfache Sicherung mit Prüfliste, Wiederherstellungstest und Erinnerung
 
 Aufruf:
   TorsaNia.exe                       Oberfläche starten

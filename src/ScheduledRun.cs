@@ -51,7 +51,7 @@ namespace TorsaNia
         /// (immer sichern). Ohne force ist die Fälligkeit ausschlaggebend. Der Zeitplan ist gleichzeitig
         /// die Aktivierung: ohne ihn tut Anmelden nichts.
         /// </summary>
-        public static ScheduledResult Execute(Config cfg, string cfgPath, Reporter rep, DateTime nowLocal, bool force, Func<string, long> freeFn)
+        public static ScheduledResult Execute(Config cfg, string cfgPath, Reporter rep, DateTime nowLocal, bool force, Func<string, long> freeFn = null)
         {
             rep = rep ?? new Reporter();
             ScheduledResult res = new ScheduledResult();

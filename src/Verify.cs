@@ -85,7 +85,7 @@ namespace TorsaNia
         /// A null rep is replaced by a fresh Reporter; nowFn supplies the clock for the log file
         /// name, and null uses local time.
         /// </summary>
-        public static VerifyResult Verify(string target, Reporter rep, Func<DateTime> nowFn)
+        public static VerifyResult Verify(string target, Reporter rep, Func<DateTime> nowFn = null)
         {
             rep = rep ?? new Reporter();
             var v = new VerifyResult();
