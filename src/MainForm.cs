@@ -96,7 +96,7 @@ namespace TorsaNia
             };
             var tgtGrid = new TableLayoutPanel
             {
-                Dock = DockStyle.Fill,
+                Dock = DockStyle.Top,
                 ColumnCount = 3,
                 RowCount = 2,
                 AutoSize = true,
