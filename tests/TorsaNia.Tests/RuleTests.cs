@@ -251,6 +251,22 @@ namespace TorsaNia.Tests
         }
 
         [Fact]
+        public void A_skipped_file_gives_exit_1_and_a_warning_status()
+        {
+            using (var sb = new Sandbox())
+            {
+                sb.Setup();
+                System.Diagnostics.Process.Start("ln", "-s " + sb.P("nirgends") + " " + sb.P("Daten/kaputt.lnk")).WaitForExit();
+                var r = sb.Run("--sichern");
+                Assert.Equal(1, r.Code);
+                Assert.Contains("übersprungen: Daten\\kaputt.lnk", r.Out);
+                var st = sb.Run("--status");
+                Assert.Equal(1, st.Code);
+                Assert.Contains("1 Datei wurde übersprungen", st.Out);
+            }
+        }
+
+        [Fact]
         public void Explicit_paths_without_konfig_leave_the_settings_alone()
         {
             using (var sb = new Sandbox())
