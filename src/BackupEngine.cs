@@ -431,6 +431,8 @@ namespace TorsaNia
                 foreach (var mv in rootMove)
                 {
                     if (rep.Cancel) throw new OperationCanceledException();
+                    // Datei in der Quelle zum Ordner geworden: 5a hat sie schon verschoben, der Ordner bleibt
+                    if (Directory.Exists(PathUtil.Lp(PathUtil.Combine(PathUtil.Combine(L.Current, mv.Key.Label), mv.Value)))) continue;
                     try
                     {
                         MoveToVersions(mv.Key.Label, mv.Value, ""); // unter versionen\lauf\<Segment>\

@@ -224,10 +224,10 @@ namespace TorsaNia
                             // Only the first 50 problems are printed; the exit code still reflects
                             // all of them through AllOk.
                             foreach (string p in v.Problems.Take(50)) Out("  " + p);
-                            // The verify result is stored only when record is true.
-                            // ScheduledRun.Refresh runs on the loaded config before the result is
-                            // recorded and saved.
-                            if (record)
+                            // The verify result is stored only when record is true and the checked
+                            // target is the saved one. ScheduledRun.Refresh runs on the loaded config
+                            // before the result is recorded and saved.
+                            if (record && (o.Target == null || (!string.IsNullOrWhiteSpace(cfg.Target) && string.Equals(PathUtil.Normalize(o.Target), PathUtil.Normalize(cfg.Target), StringComparison.OrdinalIgnoreCase))))
                             {
                                 ScheduledRun.Refresh(cfg, cfgPath);
                                 cfg.RecordVerify(v, DateTime.UtcNow);

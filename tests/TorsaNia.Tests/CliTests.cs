@@ -92,6 +92,13 @@ namespace TorsaNia.Tests
                 string run = Directory.GetDirectories(sb.P("ziel/BackupWaechter/versionen")).Single();
                 Assert.Equal("eins", File.ReadAllText(Path.Combine(run, "Daten", "a.txt")));
                 Assert.Equal("zwei", File.ReadAllText(Path.Combine(run, "Daten", "sub", "b.txt")));
+
+                // A file that became a folder goes to versions once; the folder stays, empty ones too.
+                File.Delete(sb.P("Daten/a.txt"));
+                sb.Write("Daten/a.txt/c.txt", "drei");
+                sb.Dir("Daten/a.txt/leer");
+                Assert.Contains(", 1 in den Versionsordner verschoben", sb.Run("--sichern").Out);
+                Assert.True(Directory.Exists(sb.P("ziel/BackupWaechter/aktuell/Daten/a.txt/leer")));
             }
         }
 
@@ -137,6 +144,12 @@ namespace TorsaNia.Tests
                 sb.Setup();
                 sb.Run("--sichern");
                 Assert.Equal(0, sb.Run("--pruefen").Code);
+                // A check of another target is not recorded as the saved target's result.
+                sb.Dir("ziel2");
+                sb.Run("--sichern", "--ziel", sb.P("ziel2"));
+                sb.Write("ziel2/BackupWaechter/aktuell/Daten/a.txt", "EINS");
+                Assert.Equal(2, sb.Run("--pruefen", "--ziel", sb.P("ziel2"), "--konfig", sb.Konfig).Code);
+                Assert.True(Config.Load(sb.Konfig).LastVerifyOk);
                 sb.Write("ziel/BackupWaechter/aktuell/Daten/a.txt", "EINS");
                 var r = sb.Run("--pruefen");
                 Assert.Equal(2, r.Code);
