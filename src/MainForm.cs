@@ -38,7 +38,7 @@ namespace TorsaNia
 
         public MainForm()
         {
-            Text = "DW BackupWächter 1.1.1";
+            Text = AppInfo.Name + " " + AppInfo.Version;
             Font = Theme.Body;
             AutoScaleMode = AutoScaleMode.Font;
             MinimumSize = new Size(860, 700);
@@ -76,13 +76,13 @@ namespace TorsaNia
             lstSources.IntegralHeight = false;
             lstSources.AccessibleName = "Quellordner";
             lstSources.HorizontalScrollbar = true;
-            var sralm = new FlowLayoutPanel { Dock = DockStyle.Right, FlowDirection = FlowDirection.TopDown, Width = 170, WrapContents = false };
+            var srcButtons = new FlowLayoutPanel { Dock = DockStyle.Right, FlowDirection = FlowDirection.TopDown, Width = 170, WrapContents = false };
             Setup(btnAdd, "Ordner hinzufügen …", (s, e) => AddSource());
             Setup(btnRemove, "Ausgewählten entfernen", (s, e) => RemoveSource());
-            sralm.Controls.Add(btnAdd);
-            sralm.Controls.Add(btnRemove);
+            srcButtons.Controls.Add(btnAdd);
+            srcButtons.Controls.Add(btnRemove);
             grpSrc.Controls.Add(lstSources);
-            grpSrc.Controls.Add(sralm);
+            grpSrc.Controls.Add(srcButtons);
             root.Controls.Add(grpSrc, 0, 1);
 
             // ------------------------------------------------------------------ target
@@ -190,7 +190,7 @@ namespace TorsaNia
             // tab order
             this.banner.TabStop = false;
             grpSrc.TabIndex = 0;
-            lstSources.TabIndex = 0; sralm.TabIndex = 1; btnAdd.TabIndex = 0; btnRemove.TabIndex = 1;
+            lstSources.TabIndex = 0; srcButtons.TabIndex = 1; btnAdd.TabIndex = 0; btnRemove.TabIndex = 1;
             grpTgt.TabIndex = 1; tgtGrid.TabIndex = 0; txtTarget.TabIndex = 0; btnTarget.TabIndex = 1;
             opts.TabIndex = 2; chkExact.TabIndex = 0; chkVerify.TabIndex = 1; numDays.TabIndex = 2;
             actsStack.TabIndex = 3; acts.TabIndex = 0; acts2.TabIndex = 1;
@@ -718,8 +718,8 @@ namespace TorsaNia
                 ok = new Button { Text = "Schließen", Dock = DockStyle.Bottom, Height = 34, DialogResult = DialogResult.OK };
                 f.Controls.Add(tb);
                 f.Controls.Add(ok);
-                f.AcceptButton = (IButtonControl)ok;
-                f.CancelButton = (IButtonControl)ok;
+                f.AcceptButton = ok;
+                f.CancelButton = ok;
                 tb.Select(0, 0);
                 f.Shown += (s, e) => { Theme.Apply(f); Theme.Primary(ok); };
                 f.ShowDialog(this);
