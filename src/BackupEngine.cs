@@ -9,7 +9,7 @@ using System.Text;
 namespace TorsaNia
 {
     /// <summary>
-    /// Die eigentliche Sicherung: die drei Regeln wörtlich aus dem Lastenheft umsetzen. (Lastenheft 1.1 §9.4 / 1.2 Abschnitt 4)
+    /// Die eigentliche Sicherung: die drei Regeln wörtlich aus dem Lastenheft umsetzen.
     ///   Regel 1: geändert → aktuell aktualisieren, alte Fassung → versionen\lauf (Pfad unangetastet)
     ///   Regel 2: neu → aktuell kopieren, gleiche Pfad-Ebene
     ///   Regel 3: in Quelle gelöscht → "gelöscht" ist auch eine Änderung:
@@ -177,7 +177,7 @@ namespace TorsaNia
             catch { }
         }
 
-        // Segmentnamen bestimmen (Lastenheft 1.1 §9.3: stabil über Läufe). Die Zuordnung steht in quellen.txt;
+        // Segmentnamen bestimmen (stabil über Läufe). Die Zuordnung steht in quellen.txt;
         // sie wird bei jedem Lauf geprüft und nachgetragen, für jetzt nicht mehr aufgeführte Quellen bleibt sie stehen.
         private Dictionary<string, string> AssignLabels(List<string> sources)
         {
@@ -630,7 +630,7 @@ namespace TorsaNia
             return ex.Message;
         }
 
-        // FEHLKOPIE VERMEIDEN (Lastenheft 1.1 §9.5). Lässt sich der Zielplatz als Ganzes/der Mount nicht mehr nutzen?
+        // FEHLKOPIE VERMEIDEN. Lässt sich der Zielplatz als Ganzes/der Mount nicht mehr nutzen?
         private bool FatalDst(Exception ex)
         {
             int w = Fs.Win32(ex);
