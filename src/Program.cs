@@ -175,8 +175,7 @@ namespace TorsaNia
             // explicit --konfig file. Example: "--sichern --quelle A --ziel B" without --konfig
             // leaves the default settings untouched.
             bool explicitPairs = o.Sources.Count > 0 || o.Target != null;
-            bool sameAsSaved = !explicitPairs || o.ConfigPath != null;
-            bool record = sameAsSaved;
+            bool record = !explicitPairs || o.ConfigPath != null;
 
             // Sources and target fall back to the saved values independently, so "--ziel B" alone
             // pairs the saved sources with B.

@@ -98,10 +98,10 @@ namespace TorsaNia
 
                 // Ziel nicht erreichbar → KEIN Backup (sonst würde auf einem fehlenden Stick
                 // ein lokaler Ordner angelegt). Das ist der Normalfall, wenn der Stick nicht steckt.
-                bool targetRoot = false;
+                bool targetReachable = false;
                 // Any exception while checking the target counts as unreachable.
-                try { targetRoot = Fs.DirExists(PathUtil.Normalize(cfg.Target)); } catch { }
-                if (!targetRoot)
+                try { targetReachable = Fs.DirExists(PathUtil.Normalize(cfg.Target)); } catch { }
+                if (!targetReachable)
                 {
                     // The skip is saved so the status text can explain a missed automatic run with
                     // this reason.
