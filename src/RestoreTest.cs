@@ -135,7 +135,6 @@ namespace TorsaNia
             r.TestFolder = testDir;
             rep.Line("Wiederherstellungstest in: " + testDir + " (" + sel.Count + " Dateien)");
 
-            long done = 0;
             for (int i = 0; i < sel.Count; i++)
             {
                 // A cancellation leaves the test folder and the copies made so far in place, and
@@ -151,7 +150,6 @@ namespace TorsaNia
                     r.Failed++;
                     r.Problems.Add("unsicherer Pfad: " + entry.Path + " (" + e.Message + ")");
                     rep.Line("UNSICHERER PFAD: " + entry.Path);
-                    done += entry.Size;
                     // Progress counts files, not bytes: the 3rd of 4 gives 75, capped at 99 until
                     // the end.
                     rep.Progress((int)Math.Min(99, (i + 1) * 100L / sel.Count), entry.Path);
@@ -189,7 +187,6 @@ namespace TorsaNia
                     r.Problems.Add("nicht zurückholbar: " + entry.Path + " (" + e.Message + ")");
                     rep.Line("NICHT ZURÜCKHOLBAR: " + entry.Path + " - " + e.Message);
                 }
-                done += entry.Size;
                 rep.Progress((int)Math.Min(99, (i + 1) * 100L / sel.Count), entry.Path);
             }
             rep.Progress(100, "Fertig");
